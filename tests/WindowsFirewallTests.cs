@@ -52,7 +52,7 @@ public class WindowsFirewallTests
     public void ARuleOfThatNameForAnotherExecutableGives13()
     {
         var policy = new FirewallPolicy();
-        policy.Rules.Add(new FirewallRule { Name = PrinterFirewallRule.Required[0].Name, ApplicationName = @"C:\Outro\App.exe" });
+        WindowsFirewall.ConfigureRules(policy, @"C:\Outro\App.exe", () => new FirewallRule(), _ => { });
 
         Assert.Equal(13, Configure(policy));
         Assert.False(IsConfigured(policy));
