@@ -119,8 +119,7 @@ internal static class WindowsFirewall
         try
         {
             dynamic policy = policyObject;
-            var rulesObject = policy.Rules;
-            rules = rulesObject;
+            dynamic rulesObject = rules = policy.Rules;
 
             foreach (var specification in PrinterFirewallRule.Required)
             {
@@ -136,10 +135,9 @@ internal static class WindowsFirewall
 
                 if (existingRule is not null)
                 {
-                    var candidate = existingRule;
                     try
                     {
-                        var existing = (dynamic)candidate;
+                        dynamic existing = existingRule;
                         if (!Matches(existing, specification, executable))
                             return 13;
 
@@ -147,7 +145,7 @@ internal static class WindowsFirewall
                     }
                     finally
                     {
-                        release(candidate);
+                        release(existingRule);
                     }
 
                     continue;
@@ -156,7 +154,7 @@ internal static class WindowsFirewall
                 var value = createRule();
                 try
                 {
-                    var rule = (dynamic)value;
+                    dynamic rule = value;
                     rule.Name = specification.Name;
                     rule.Description = "LedBooth: conexão com aparelhos na mesma rede local.";
                     rule.Grouping = "LedBooth.LocalPrinting.v1";
